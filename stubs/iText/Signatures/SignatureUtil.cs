@@ -229,14 +229,10 @@ public class PdfPKCS7
         return new DateTimeOffset(local, offset).LocalDateTime;
     }
 
-    /// <summary>Length of the DER value at the start of the buffer (tag, length and content).</summary>
+    /// <summary>Length of the BER value at the start of the buffer (tag, length and content).</summary>
     private static int DerLength(byte[] der)
     {
-        if (der.Length < 2) return der.Length;
-        if (der[1] < 0x80) return Math.Min(der.Length, 2 + der[1]);
-        var count = der[1] & 0x7F;
-        var length = 0;
-        for (var i = 0; i < count; i++) length = (length << 8) | der[2 + i];
-        return Math.Min(der.Length, 2 + count + length);
+        System.Formats.Asn1.AsnDecoder.ReadEncodedValue(der, System.Formats.Asn1.AsnEncodingRules.BER, out _, out _, out var consumed);
+        return consumed;
     }
 }
