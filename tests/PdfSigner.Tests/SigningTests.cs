@@ -1,4 +1,6 @@
 using PdfSigner.Models;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Filters;
 using PdfSigner.Services;
 using Xunit;
 
@@ -81,5 +83,63 @@ public class SigningTests
         Assert.NotNull(archive.TimestampTime);
         Assert.Equal(Pki.Tsa.Certificate.Subject, archive.TimestampSignerSubject);
         Assert.True(result.AreAllEffectivelyValid);
+    }
+
+    [Fact]
+    public void VisibleSignature_IsPlacedOnChosenPageWithDrawnAppearance()
+    {
+        var output = Pki.OutputPath();
+        var icon = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "signature-icon.png"));
+        var options = new VisibleSignatureOptions(2, 100, 200, 180, 60, "Ivana Horvat", icon);
+        _signing.Sign(Pki.NewPdf(pages: 2), output, Pki.RsaSigner, SignatureLevel.PadesBaselineB, visible: options);
+
+        var sig = Assert.Single(_validation.Validate(output).Signatures);
+        Assert.True(sig.IsSignatureValid);
+        Assert.True(sig.HasVisibleRect);
+        Assert.Equal((2, 100.0, 200.0, 180.0, 60.0), (sig.SignaturePage, sig.SigX, sig.SigY, sig.SigWidth, sig.SigHeight));
+
+        using var pdf = PdfDocument.Open(output);
+        var widget = Assert.Single(pdf.GetPage(2).ExperimentalAccess.GetAnnotations());
+        var content = System.Text.Encoding.Latin1.GetString(
+            widget.NormalAppearance!.StatelessAppearanceStream!.Decode(DefaultFilterProvider.Instance).ToArray());
+        Assert.Contains("(Ivana Horvat) Tj", content);
+        Assert.Contains("(Elektronski potpis) Tj", content);
+        Assert.Matches(@"\(Datum: \d\d\.\d\d\.\d{4}\) Tj", content);
+        Assert.Matches(@"\(Vrijeme: \d\d:\d\d:\d\d\) Tj", content);
+        Assert.Contains("/Im1 Do", content);
+    }
+
+    [Fact]
+    public void SigningAnAlreadySignedFile_KeepsTheFirstSignatureValid()
+    {
+        var first = Pki.OutputPath();
+        var second = Pki.OutputPath();
+        _signing.Sign(Pki.NewPdf(), first, Pki.RsaSigner, SignatureLevel.PadesBaselineB);
+        _signing.Sign(first, second, Pki.EcdsaSigner, SignatureLevel.PadesBaselineB);
+
+        var result = _validation.Validate(second);
+        Assert.Equal(2, result.SignatureCount);
+        Assert.All(result.Signatures, s => Assert.True(s.IsSignatureValid));
+        Assert.False(result.Signatures[0].CoversWholeDocument);
+        Assert.False(result.Signatures[0].IsLastSignature);
+        Assert.True(result.Signatures[1].IsLastSignature);
+        Assert.True(result.Signatures[1].CoversWholeDocument);
+        Assert.Equal(Pki.EcdsaSigner.Subject, result.Signatures[1].SignerSubject);
+    }
+
+    [Fact]
+    public void TimestampedLevel_WithoutProfileOrWithRefusingTsa_FailsAndWritesNothing()
+    {
+        var output = Pki.OutputPath();
+        var missing = Assert.Throws<InvalidOperationException>(() =>
+            _signing.Sign(Pki.NewPdf(), output, Pki.RsaSigner, SignatureLevel.PadesBaselineBT));
+        Assert.Contains("TSA profil", missing.Message);
+
+        var wrongPassword = new TsaProfile { Name = "Krivo", Url = Pki.TsaWithLogin.Url, Username = "korisnik", Password = "kriva" };
+        var refused = Assert.Throws<InvalidOperationException>(() =>
+            _signing.Sign(Pki.NewPdf(), output, Pki.RsaSigner, SignatureLevel.PadesBaselineLTA, wrongPassword));
+        Assert.StartsWith("Potpisivanje nije uspjelo", refused.Message);
+        Assert.Contains("401", refused.Message);
+        Assert.False(File.Exists(output));
     }
 }
