@@ -99,7 +99,7 @@ public class SigningTests
         Assert.Equal((2, 100.0, 200.0, 180.0, 60.0), (sig.SignaturePage, sig.SigX, sig.SigY, sig.SigWidth, sig.SigHeight));
 
         using var pdf = PdfDocument.Open(output);
-        var widget = Assert.Single(pdf.GetPage(2).ExperimentalAccess.GetAnnotations());
+        var widget = Assert.Single(pdf.GetPage(2).GetAnnotations());
         var content = System.Text.Encoding.Latin1.GetString(
             widget.NormalAppearance!.StatelessAppearanceStream!.Decode(DefaultFilterProvider.Instance).ToArray());
         Assert.Contains("(Ivana Horvat) Tj", content);
