@@ -29,9 +29,14 @@ public sealed class TestPki : IDisposable
     public string Folder { get; } = Directory.CreateTempSubdirectory("pdfsigner-tests").FullName;
 
     [ModuleInitializer]
-    internal static void KeepSettingsOutOfUserProfile() =>
-        // LocalApplicationData follows XDG_DATA_HOME on Linux, so TsaProfileService writes here.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("pdfsigner-data").FullName);
+    internal static void KeepSettingsOutOfUserProfile()
+    {
+        // LocalApplicationData follows XDG_DATA_HOME on Linux, so TsaProfileService writes here;
+        // the CurrentUser certificate store lives under HOME.
+        var home = Directory.CreateTempSubdirectory("pdfsigner-home").FullName;
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
+    }
 
     private TestPki()
     {
