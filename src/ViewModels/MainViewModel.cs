@@ -51,8 +51,21 @@ public class MainViewModel : BaseViewModel
     public PreviewViewModel    Preview    { get; } = new();
     public ValidationViewModel Validation { get; } = new();
 
-    /// <summary>Postavlja lozinku u PasswordBox (ne podržava binding).</summary>
-    public Action<string>? SyncPasswordBox { get; set; }
+    private Action<string>? _syncPasswordBox;
+
+    /// <summary>
+    /// Postavlja lozinku u PasswordBox (ne podržava binding). Pri postavljanju odmah prenosi
+    /// lozinku profila vraćenog pri pokretanju.
+    /// </summary>
+    public Action<string>? SyncPasswordBox
+    {
+        get => _syncPasswordBox;
+        set
+        {
+            _syncPasswordBox = value;
+            value?.Invoke(TsaPassword ?? "");
+        }
+    }
 
     public Action<string>? OnSigningSucceeded { get; set; }
 
@@ -100,7 +113,7 @@ public class MainViewModel : BaseViewModel
             TsaUrl      = value.Url;
             TsaUsername = value.Username;
             TsaPassword = value.Password;
-            SyncPasswordBox?.Invoke(value.Password ?? "");
+            _syncPasswordBox?.Invoke(value.Password ?? "");
         }
     }
 
