@@ -70,7 +70,6 @@ public class PdfNumber : PdfObject
 
     public float FloatValue() => (float)_value;
     public long LongValue() => (long)_value;
-    public int IntValue() => (int)_value;
 
     internal override void WriteDirect(PdfOutput output) => output.Write(Format(_value));
 

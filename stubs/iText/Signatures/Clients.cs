@@ -125,22 +125,17 @@ public class LtvVerification
 {
     public enum CertificateOption
     {
-        SIGNING_CERTIFICATE,
         WHOLE_CHAIN
     }
 
     public enum Level
     {
-        OCSP,
-        CRL,
-        OCSP_CRL,
-        OCSP_OPTIONAL_CRL
+        CRL
     }
 
     public enum CertificateInclusion
     {
-        YES,
-        NO
+        YES
     }
 
     private readonly PdfDocument _document;
@@ -148,7 +143,10 @@ public class LtvVerification
 
     public LtvVerification(PdfDocument document) => _document = document;
 
-    /// <summary>True when anything was found for the signature.</summary>
+    /// <summary>
+    /// Every certificate of the signature's container with the CRLs the client finds for it.
+    /// True when anything was found.
+    /// </summary>
     public bool AddVerification(string signatureName, IOcspClient? ocsp, ICrlClient? crl,
         CertificateOption certOption, Level level, CertificateInclusion certInclude)
     {
@@ -156,17 +154,12 @@ public class LtvVerification
         var pkcs7 = util.ReadSignatureData(signatureName);
         var key = Convert.ToHexString(SHA1.HashData(util.GetSignature(signatureName).GetContents()!.GetValueBytes()));
         var parser = new X509CertificateParser();
-        var certificates = pkcs7.Certificates.Cast<System.Security.Cryptography.X509Certificates.X509Certificate2>()
-            .Select(c => parser.ReadCertificate(c.RawData)).ToList();
-        var signer = pkcs7.GetSigningCertificate();
-        if (certOption == CertificateOption.SIGNING_CERTIFICATE && signer != null) certificates = new() { signer };
-
         var certs = new List<byte[]>();
         var crls = new List<byte[]>();
-        foreach (var certificate in certificates)
+        foreach (var certificate in pkcs7.Certificates)
         {
-            if (crl != null && level != Level.OCSP) crls.AddRange(crl.GetEncoded(certificate, null));
-            if (certInclude == CertificateInclusion.YES) certs.Add(certificate.GetEncoded());
+            if (crl != null) crls.AddRange(crl.GetEncoded(parser.ReadCertificate(certificate.RawData), null));
+            certs.Add(certificate.RawData);
         }
         _validation[key] = (certs, crls);
         return certs.Count + crls.Count > 0;

@@ -74,7 +74,6 @@ public class PdfSigner
 {
     public enum CryptoStandard
     {
-        CMS,
         CADES
     }
 
@@ -123,7 +122,7 @@ public class PdfSigner
         var dictionary = new PdfDictionary()
             .Put("Type", new PdfName("Sig"))
             .Put("Filter", new PdfName("Adobe.PPKLite"))
-            .Put("SubFilter", new PdfName(sigtype == CryptoStandard.CADES ? "ETSI.CAdES.detached" : "adbe.pkcs7.detached"))
+            .Put("SubFilter", new PdfName("ETSI.CAdES.detached"))
             .Put("M", new PdfString(PdfDate(_signDate)));
         Close(dictionary, estimatedSize, data =>
         {
