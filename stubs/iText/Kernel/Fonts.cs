@@ -100,7 +100,7 @@ internal class TrueTypeIdentityFont : PdfFont
         _font.TableRegister.CMapTable != null && _font.TableRegister.CMapTable.TryGetGlyphIndex(codePoint, out var glyph) ? glyph : 0;
 
     private float GlyphWidth(int glyph) =>
-        _font.TryGetAdvanceWidth(glyph, out var width) ? (float)(width * 1000 / _font.GetUnitsPerEm()) : 0f;
+        (float)(_font.TableRegister.HorizontalMetricsTable.GetAdvanceWidth(glyph) * 1000.0 / _font.GetUnitsPerEm());
 
     public override float GetWidth(string text, float fontSize) =>
         text.EnumerateRunes().Sum(r => GlyphWidth(Glyph(r.Value))) * fontSize / 1000f;
