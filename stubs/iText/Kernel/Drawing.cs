@@ -1,6 +1,5 @@
 // Stand-in for the iText API: geometry, colours, graphics states, form XObjects, images, fonts
 // and the content-stream canvas that the signature appearance is drawn with.
-using System.Globalization;
 using System.Text;
 using iText.IO.Image;
 using iText.Kernel.Colors;

@@ -209,7 +209,6 @@ public class PdfDictionary : PdfObject
     public PdfArray? GetAsArray(PdfName key) => Get(key) as PdfArray;
     public PdfName? GetAsName(PdfName key) => Get(key) as PdfName;
     internal PdfString? GetAsString(PdfName key) => Get(key) as PdfString;
-    internal PdfNumber? GetAsNumber(PdfName key) => Get(key) as PdfNumber;
 
     internal PdfDictionary Put(string key, PdfObject value)
     {
