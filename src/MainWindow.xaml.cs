@@ -356,7 +356,9 @@ namespace PdfSigner
             await _pdfWebView.CoreWebView2.ExecuteScriptAsync("window.clearSignaturePosition(); window.setPlacingMode(true)");
         }
 
-        private void OnSigningSucceeded(string signedFilePath) { }
+        // The signed file is already the validation tab's FilePath; selecting the tab creates its
+        // viewer on first use, which then loads the file.
+        private void OnSigningSucceeded(string signedFilePath) => MainTabControl.SelectedIndex = 1;
 
         private void ValidationCollapseBtn_Click(object sender, RoutedEventArgs e)
         {
