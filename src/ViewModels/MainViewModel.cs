@@ -40,8 +40,8 @@ public class MainViewModel : BaseViewModel
         SignatureIconDataUrl = _iconPng.Length > 0 ? "data:image/png;base64," + Convert.ToBase64String(_iconPng) : "";
 
         Certificates = new ObservableCollection<CertificateItem>(CertificateStoreService.LoadSigningCertificates());
-        TsaProfiles  = new ObservableCollection<TsaProfile>(_tsaService.GetAllProfiles());
-        SelectedTsaProfile = TsaProfiles.LastOrDefault(p => p.Name == _tsaService.LastUsedProfileName);
+        TsaProfiles  = new ObservableCollection<TsaProfile>();
+        ReloadTsaProfiles(_tsaService.LastUsedProfileName);
 
         SignCommand             = new RelayCommand(Sign, () => !IsSigning && Preview.HasFile && SelectedCertificate != null);
         SaveTsaProfileCommand   = new RelayCommand(SaveTsaProfile);
