@@ -53,7 +53,7 @@ public class TsaProfileService
         if (existing != null)
         {
             existing.Url = profile.Url;
-            // Credentials are written to the settings file as given.
+            // The password reaches the settings file protected, see TsaProfile.StoredPassword.
             existing.Username = profile.Username;
             existing.Password = profile.Password;
         }
