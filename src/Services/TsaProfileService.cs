@@ -25,6 +25,7 @@ public class TsaProfileService
     };
 
     private Settings _settings = new();
+    private bool _loadFailed;
 
     public TsaProfileService()
     {
@@ -68,8 +69,8 @@ public class TsaProfileService
             });
         }
 
-        Save();
-        return true;
+        // False when the settings file could not be written, so the profile would be lost on restart.
+        return Save();
     }
 
     public void DeleteUserProfile(string name)
@@ -107,23 +108,26 @@ public class TsaProfileService
         }
         catch
         {
-            // A corrupt or unreadable file falls back to empty settings. It is not rewritten until
-            // the next change, and that change then replaces it.
+            // A corrupt or unreadable file falls back to empty settings for this run. Nothing is
+            // saved over it, so the stored profiles are there again once it reads.
             _settings = new Settings();
+            _loadFailed = true;
         }
     }
 
-    private void Save()
+    private bool Save()
     {
+        if (_loadFailed) return false;
         try
         {
             var options = new JsonSerializerOptions { WriteIndented = true };
-            // Save errors are swallowed, so in-memory changes can silently fail to persist.
             System.IO.File.WriteAllText(SettingsFile, JsonSerializer.Serialize(_settings, options));
+            return true;
         }
         catch
         {
-            // Ignore configuration save write errors
+            // Only SaveUserProfile reports a failed write; the other changes stay in memory.
+            return false;
         }
     }
 

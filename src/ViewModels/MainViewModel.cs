@@ -190,7 +190,7 @@ public class MainViewModel : BaseViewModel
         var profile = CurrentTsaProfile();
         if (!_tsaService.SaveUserProfile(profile))
         {
-            MessageBox.Show("Naziv i URL TSA profila su obavezni.", "TSA profil",
+            MessageBox.Show("TSA profil nije spremljen: naziv i URL su obavezni, a datoteka postavki mora biti zapisiva.", "TSA profil",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
