@@ -31,11 +31,12 @@ public class PreviewViewModel : BaseViewModel
         {
             if (!Set(ref _filePath, value)) return;
             // HasFile is checked only when the path is assigned. It must be updated before
-            // ClearPosition, which reads it to choose the status text.
+            // ClearPosition, which reads it to choose the status text. A position chosen on the
+            // previous document does not carry over to another one.
             HasFile    = System.IO.File.Exists(value);
             StatusText = HasFile ? $"Učitan: {System.IO.Path.GetFileName(value)}"
                                  : "Odaberite PDF dokument za pregled.";
-            if (!HasFile) ClearPosition();
+            ClearPosition();
         }
     }
 
