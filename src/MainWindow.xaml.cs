@@ -162,6 +162,10 @@ namespace PdfSigner
                         _validationWebView.CoreWebView2.ExecuteScriptAsync("window.setPlacingMode(false)");
                         if (_validationVm != null)
                             Dispatcher.Invoke(() => _validationVm.IsPdfViewerReady = true);
+                        // loadPdf drops earlier highlights, so a result set while the document was
+                        // loading is sent again now.
+                        if (_validationVm?.Result != null)
+                            _ = SendSignatureHighlights(_validationVm.Result);
                         break;
                     case "signatureHover":
                         int hoverIdx = doc.RootElement.GetProperty("index").GetInt32();
@@ -295,8 +299,8 @@ namespace PdfSigner
                             _subscribedSignatures.Add(sig);
                         }
                         // Highlights are sent only once the validation viewer has announced
-                        // itself. If the viewer is not ready yet, this step is skipped, and later
-                        // highlights depend on a revocation change on one of the signatures.
+                        // itself. If the viewer is not ready yet, this step is skipped, and the
+                        // highlights are sent when the viewer reports the document ready.
                         if (_validationViewerReady)
                             _ = SendSignatureHighlights(_validationVm.Result);
                     }

@@ -114,7 +114,9 @@ public class ValidationViewModel : BaseViewModel
     {
         FilePath = path;
         Result   = null;
-        if (CanValidate()) Validate();
+        // Not CanValidate: setting FilePath has just dropped viewer readiness. The viewer draws the
+        // highlights once it reports ready.
+        if (HasFile) Validate();
     }
 
     private bool CanValidate() =>
