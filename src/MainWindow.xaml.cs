@@ -344,7 +344,10 @@ namespace PdfSigner
                 var dataUrl = $"data:application/pdf;base64,{base64}";
                 await _validationWebView.CoreWebView2.ExecuteScriptAsync($"window.loadPdf('{dataUrl}')");
             }
-            catch { /* ignored */ }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Dokument nije moguće učitati: {ex.Message}", "Greška", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private void AcceptPositionBtn_Click(object sender, RoutedEventArgs e)
