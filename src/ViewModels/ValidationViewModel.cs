@@ -112,7 +112,11 @@ public class ValidationViewModel : BaseViewModel
     /// <summary>Učitava novi dokument i odmah pokreće validaciju.</summary>
     public void LoadAndValidate(string path)
     {
+        // As in Browse: a file signed again under the same name raises no change of its own, so
+        // the viewer is told to reload it.
+        var samePath = path == _filePath;
         FilePath = path;
+        if (samePath) OnPropertyChanged(nameof(FilePath));
         Result   = null;
         // Not CanValidate: setting FilePath has just dropped viewer readiness. The viewer draws the
         // highlights once it reports ready.
