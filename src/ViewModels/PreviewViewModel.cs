@@ -34,8 +34,6 @@ public class PreviewViewModel : BaseViewModel
             // ClearPosition, which reads it to choose the status text. A position chosen on the
             // previous document does not carry over to another one.
             HasFile    = System.IO.File.Exists(value);
-            StatusText = HasFile ? $"Učitan: {System.IO.Path.GetFileName(value)}"
-                                 : "Odaberite PDF dokument za pregled.";
             ClearPosition();
         }
     }
