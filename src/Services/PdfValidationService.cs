@@ -56,7 +56,7 @@ public class PdfValidationService
             }
 
             // Dohvat DSS (Document Security Store) rječnika iz glavnog Kataloga.
-            var catalogDict = ((PdfObjectWrapper<PdfDictionary>)document.GetCatalog()).GetPdfObject();
+            var catalogDict = document.GetCatalog().GetPdfObject();
             // Resolves an indirect DSS reference first, then falls back to the direct lookup.
             var dssDict = (catalogDict.Get(PdfName.DSS, true) as PdfDictionary)
                 ?? catalogDict.GetAsDictionary(PdfName.DSS);
@@ -264,7 +264,7 @@ public class PdfValidationService
                         // Only the first widget is used; a field with several widgets reports one
                         // position.
                         var widget = widgets[0];
-                        var rect = ((PdfAnnotation)widget).GetRectangle();
+                        var rect = widget.GetRectangle();
                         if (rect != null && rect.Size() >= 4)
                         {
                             // A missing array element becomes 0, which usually makes the width or
@@ -281,7 +281,7 @@ public class PdfValidationService
                             sigWidth = Math.Abs(x2 - x1);
                             sigHeight = Math.Abs(y2 - y1);
 
-                            var page = ((PdfAnnotation)widget).GetPage();
+                            var page = widget.GetPage();
                             if (page != null)
                             {
                                 sigPage = doc.GetPageNumber(page);
@@ -296,7 +296,7 @@ public class PdfValidationService
             }
             catch { }
 
-            var detail = new PdfSignatureValidationDetail
+            return new PdfSignatureValidationDetail
             {
                 Index = index,
                 IsLastSignature = isLast,
@@ -336,7 +336,6 @@ public class PdfValidationService
                 TimestampSignerSubject = tsaSubject,
                 TimestampCertificate = tsaCertNet,
             };
-            return detail;
         }
         catch (Exception ex)
         {
