@@ -5,8 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using iText.Forms;
 using iText.Kernel.Pdf;
-using iText.Kernel.Pdf.Annot;
-using iText.Kernel.Utils;
 using iText.Signatures;
 using PdfSigner.Models;
 using ItextPdfReader = iText.Kernel.Pdf.PdfReader;

@@ -306,15 +306,3 @@ namespace iText.IO.Font.Constants
         public const string HELVETICA_BOLD = "Helvetica-Bold";
     }
 }
-
-namespace iText.Kernel.Font.Constants
-{
-    /// <summary>Namespace that the program imports; it needs none of its members.</summary>
-    internal static class NamespaceMarker { }
-}
-
-namespace iText.Kernel.Utils
-{
-    /// <summary>Namespace that the program imports; it needs none of its members.</summary>
-    internal static class NamespaceMarker { }
-}
