@@ -43,12 +43,12 @@ internal static class SignatureAppearanceRenderer
         var canvas = new PdfCanvas(appearance.GetLayer2(), pdfDoc);
 
         // ── Semi-transparent white background ─────────────────────────────────
-        var yellowAlpha = new PdfExtGState().SetFillOpacity(0.5f);
+        var halfOpacity = new PdfExtGState().SetFillOpacity(0.5f);
         // Opacity is set inside SaveState/RestoreState so the half-transparent fill does not carry
         // into the icon and text drawn after it.
         canvas
             .SaveState()
-            .SetExtGState(yellowAlpha)
+            .SetExtGState(halfOpacity)
             .SetFillColor(ColorConstants.WHITE)
             .Rectangle(0, 0, w, h)
             .Fill()
