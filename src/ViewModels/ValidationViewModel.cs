@@ -163,11 +163,11 @@ public class ValidationViewModel : BaseViewModel
             var cert = sig.EmbeddedCertificate!;
             // Chain building can block on network fetches, so it runs on a pool thread. The result
             // assignments after the await resume on the captured context.
-            var (isRevoked, errorMsg) = await Task.Run(() => DoRevocationCheck(cert));
+            var (isValid, errorMsg) = await Task.Run(() => DoRevocationCheck(cert));
             // This holds whether the chain built. True selects the "not revoked" text, and false
             // selects the status details or a fallback.
-            sig.IsRevocationValid      = isRevoked;
-            sig.RevocationStatusText   = !isRevoked
+            sig.IsRevocationValid      = isValid;
+            sig.RevocationStatusText   = !isValid
                 ? (errorMsg ?? "Provjera opoziva nije uspjela.")
                 : "Certifikat nije opozvan — CRL/OCSP provjera uspješna.";
         }
@@ -189,9 +189,9 @@ public class ValidationViewModel : BaseViewModel
         try
         {
             var cert = sig.TimestampCertificate!;
-            var (isRevoked, errorMsg) = await Task.Run(() => DoRevocationCheck(cert));
-            sig.IsTsaRevocationValid      = isRevoked;
-            sig.TsaRevocationStatusText   = !isRevoked
+            var (isValid, errorMsg) = await Task.Run(() => DoRevocationCheck(cert));
+            sig.IsTsaRevocationValid      = isValid;
+            sig.TsaRevocationStatusText   = !isValid
                 ? (errorMsg ?? "Provjera opoziva TSA certifikata nije uspjela.")
                 : "TSA certifikat nije opozvan — CRL/OCSP provjera uspješna.";
         }
